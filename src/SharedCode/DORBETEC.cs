@@ -247,6 +247,7 @@ namespace ELDELIA.DAO
             {
                 Cmd.CommandType = CommandType.Text;
             }
+            Cmd.Parameters.Clear();
             if (n_CommandParams != null)
             {
                 Fill();
