@@ -399,7 +399,7 @@ namespace ELDELIA.DAO
         }
         protected override void Fill()
         {
-            IDictionaryEnumerator DicEnum = n_CommandParams.GetEnumerator();
+            IDictionaryEnumerator DicEnum = new SortedList(n_CommandParams).GetEnumerator();
             while (DicEnum.MoveNext())
             {
                 ((OdbcCommand)Cmd).Parameters.Add(DicEnum.Key.ToString(), DicEnum.Value);
@@ -425,7 +425,7 @@ namespace ELDELIA.DAO
         }
         protected override void Fill()
         {
-            IDictionaryEnumerator DicEnum = n_CommandParams.GetEnumerator();
+            IDictionaryEnumerator DicEnum = new SortedList(n_CommandParams).GetEnumerator();
             while (DicEnum.MoveNext())
             {
                 ((OleDbCommand)Cmd).Parameters.Add(DicEnum.Key.ToString(), DicEnum.Value);

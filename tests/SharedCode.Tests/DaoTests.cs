@@ -76,6 +76,9 @@ namespace ELDELIA.DAO.Tests
         {
             Assert.Equal(1, Run("INSERT INTO book VALUES (3, ?)", new Hashtable { { "title", "Gamma" } }));
             Assert.Equal(1, Count("id = 3 AND title = 'Gamma'"));
+            // ODBC binds by position: the values go in the sorted order of their keys.
+            Assert.Equal(1, Run("INSERT INTO book VALUES (?, ?)", new Hashtable { { "1", 4 }, { "2", "Delta" } }));
+            Assert.Equal(1, Count("id = 4 AND title = 'Delta'"));
         }
 
         [Fact]
