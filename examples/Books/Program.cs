@@ -14,10 +14,11 @@ namespace Books
         public int Id;
         public string Title;
 
-        string QuotedTitle { get { return "'" + Title.Replace("'", "''") + "'"; } }
+        // The title is bound as a parameter: ODBC takes the "?" values in the sorted order of their keys.
+        public Hashtable Params { get { return new Hashtable { { "1", Title }, { "2", Id } }; } }
 
-        public string GetInsertStr() { return "INSERT INTO books (id, title) VALUES (" + Id + ", " + QuotedTitle + ")"; }
-        public string GetUpdateStr() { return "UPDATE books SET title = " + QuotedTitle + " WHERE id = " + Id; }
+        public string GetInsertStr() { return "INSERT INTO books (title, id) VALUES (?, ?)"; }
+        public string GetUpdateStr() { return "UPDATE books SET title = ? WHERE id = ?"; }
         public string GetDeleteStr() { return "DELETE FROM books WHERE id = " + Id; }
         public string GetSelectAllStr() { return "SELECT id, title FROM books ORDER BY id"; }
         public string GetSelectPKStr(string PKValue) { return "SELECT id, title FROM books WHERE id = " + PKValue; }
@@ -27,6 +28,16 @@ namespace Books
 
     class Program
     {
+        static int Save(string sql, Book book)
+        {
+            ICommonDAO dao = DataFactory.GetDao();
+            dao.CommandText = sql;
+            dao.CommandParams = book.Params;
+            int rows = dao.RunSql();
+            dao.Close();
+            return rows;
+        }
+
         static int Main(string[] args)
         {
             if (args.Length < 2)
@@ -47,13 +58,13 @@ namespace Books
             for (int i = 1; i < args.Length; i++)
             {
                 Book book = new Book { Id = i, Title = args[i] };
-                control.Insert(book);
+                Save(book.GetInsertStr(), book);
                 books.Add(book);
                 Console.WriteLine("inserted {0}: {1}", book.Id, book.Title);
             }
 
             books[0].Title += " (revised)";
-            control.Update(books[0]);
+            Save(books[0].GetUpdateStr(), books[0]);
             Console.WriteLine("updated {0}: {1}", books[0].Id, books[0].Title);
 
             foreach (DataRow row in control.GetAll(books[0]).Rows)
