@@ -284,7 +284,7 @@ namespace ELDELIA.DAO
             Cmd.Transaction = Conn.BeginTransaction();
         }
         /// <summary>
-        /// 已指定的表名取一个数据表
+        /// 以指定的表名取一个数据表
         /// </summary>
         /// <param name="TableName">指定的表名</param>
         public DataTable GetTable(string TableName)
@@ -439,7 +439,7 @@ namespace ELDELIA.DAO
     }
     #endregion
 
-    #region Oracl数据提供者
+    #region Oracle数据提供者
     /// <summary>
     /// Oracle数据提供者
     /// 实际上是ado.net对SQL提供的支持，此代码可以移植到你的DAO中
