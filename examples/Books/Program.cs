@@ -7,7 +7,7 @@ using ELDELIA.DAO;
 namespace Books
 {
     /// <summary>
-    /// A row of the books table, as the SQL that DefaultControl runs for it.
+    /// A row of the books table, as the SQL that is run for it.
     /// </summary>
     class Book : IEntity
     {
